@@ -1,0 +1,6 @@
+namespace Library {
+
+    // handed on to a plug-in's DoWindow, this library calls none of its members
+    public class StateList {
+    }
+}
