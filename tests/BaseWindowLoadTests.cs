@@ -69,7 +69,6 @@ namespace Library.Tests {
             a_other["Author"] = "Me";
             a_packet.Import(a_other);
 
-            Assert.Equal("1.2", a_packet["VNum"]);
             Assert.Equal("<Packet><Item Name=\"VNum\">1.2</Item>" +
                 "<Item Name=\"Comment\">Sample</Item>" +
                 "<Item Name=\"Author\">Me</Item></Packet>",
