@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-using Library;
-
 namespace Library {
 
     public class BaseWindowLoad {
