@@ -12,9 +12,7 @@ namespace Library {
             string a_dir,
             string a_name
         ) {
-            Packet a_entity;
-            a_entity = GetInfo(a_dir, a_name);
-            return a_entity.MarkupOut(false);
+            return GetInfo(a_dir, a_name).MarkupOut(false);
         }
 
 
@@ -64,12 +62,9 @@ namespace Library {
                             MyType
                         );
                         
-                        string a_VNum = (string)myVNum.GetValue(MyObject);
-                        string a_Comment = (string)myComment.GetValue(MyObject);
-                        Packet a_Info = (Packet)myInfo.GetValue(MyObject);
-                        a_rtn["VNum"] = a_VNum;
-                        a_rtn["Comment"] = a_Comment;
-                        a_rtn.Import(a_Info);
+                        a_rtn["VNum"] = (string)myVNum.GetValue(MyObject);
+                        a_rtn["Comment"] = (string)myComment.GetValue(MyObject);
+                        a_rtn.Import((Packet)myInfo.GetValue(MyObject));
 
                     }
                     catch(Exception e) {
